@@ -4,7 +4,6 @@
  * Arguments: the update's URL, the path to save it to, the new version.
  */
 using System;
-using System.Threading;
 using Business;
 namespace UpdateExample
 {
@@ -15,13 +14,17 @@ namespace UpdateExample
             Console.WriteLine("Stored version: " + VersionManager.Get("version", "none"));
             Console.WriteLine("Update size: " + UpdateManager.GetFileSize(args[0]));
 
-            var finished = new ManualResetEvent(false);
+            bool finished = false;
             UpdateManager.DeownloadFileAsync(args[0], args[1], new UpdateManager.DownloadCallback
             {
                 DonaloadProcess = (now, total) => Console.WriteLine($"{now} / {total}"),
-                DonloadFinish = () => finished.Set()
-            });
-            finished.WaitOne();
+                DonloadFinish = () => finished = true
+            }).Wait();
+            if (!finished)
+            {
+                Console.WriteLine("The download was cut off; run again to resume it.");
+                return;
+            }
 
             VersionManager.Set("version", args[2]);
             Console.WriteLine("Stored version: " + args[2]);

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Business;
 using Xunit;
@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 测试用的文件服务器：在 127.0.0.1 上回答 HEAD（带 Content-Length）与 Range 请求（206 与 Content-Range）
+    /// 测试用的文件服务器：在 127.0.0.1 上回答 HEAD（带 Content-Length）与 Range 请求（206 与 Content-Range），其他路径回答 404
     /// </summary>
     public class FileServer : IDisposable
     {
@@ -20,6 +20,7 @@ namespace Tests
 
         public byte[] Content = new byte[300000];
         public bool SendLength = true;
+        public bool IgnoreRange;
         public string LastRange;
         public string Url;
 
@@ -44,11 +45,15 @@ namespace Tests
                 HttpListenerResponse response = context.Response;
                 int begin = 0;
                 LastRange = context.Request.Headers["Range"];
-                if (LastRange != null)
+                if (LastRange != null && !IgnoreRange)
                 {
                     begin = int.Parse(LastRange.Substring("bytes=".Length).TrimEnd('-'));
                     response.StatusCode = 206;
                     response.AddHeader("Content-Range", $"bytes {begin}-{Content.Length - 1}/{Content.Length}");
+                }
+                if (context.Request.Url.AbsolutePath != "/update.zip")
+                {
+                    response.StatusCode = 404;
                 }
                 if (SendLength)
                 {
@@ -77,6 +82,7 @@ namespace Tests
         private readonly FileServer server = new FileServer();
         private readonly string savePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
         private readonly List<long[]> progress = new List<long[]>();
+        private bool finished;
 
         public void Dispose()
         {
@@ -86,15 +92,20 @@ namespace Tests
 
         private string LogPath => Path.Combine(Path.GetTempPath(), $"process_{Path.GetFileNameWithoutExtension(savePath)}.txt");
 
-        private void Download()
+        private Task Download(string url)
         {
-            var finished = new ManualResetEventSlim();
-            UpdateManager.DeownloadFileAsync(server.Url, savePath, new UpdateManager.DownloadCallback
+            finished = false;
+            return UpdateManager.DeownloadFileAsync(url, savePath, new UpdateManager.DownloadCallback
             {
                 DonaloadProcess = (now, total) => progress.Add(new[] { now, total }),
-                DonloadFinish = finished.Set
+                DonloadFinish = () => finished = true
             });
-            Assert.True(finished.Wait(TimeSpan.FromSeconds(30)));
+        }
+
+        private void Download()
+        {
+            Assert.True(Download(server.Url).Wait(TimeSpan.FromSeconds(30)));
+            Assert.True(finished);
             Assert.Equal(server.Content, File.ReadAllBytes(savePath));
             Assert.False(File.Exists(LogPath));
         }
@@ -123,6 +134,21 @@ namespace Tests
         {
             Download();
             Assert.Equal(new long[] { server.Content.Length, server.Content.Length }, progress[progress.Count - 1]);
+
+            // 200 without a length: the total is unknown (-1) and the end of the stream finishes it
+            server.SendLength = false;
+            server.IgnoreRange = true;
+            Download();
+            Assert.Equal(new long[] { server.Content.Length, -1 }, progress[progress.Count - 1]);
+        }
+
+        [Fact]
+        public void DownloadFailsOnAnErrorStatus()
+        {
+            var error = Assert.Throws<AggregateException>(() => Download(server.Url.Replace("update", "missing")).Wait());
+            Assert.IsType<HttpRequestException>(error.InnerException);
+            Assert.False(finished);
+            Assert.False(File.Exists(savePath));
         }
 
         [Fact]
@@ -132,6 +158,12 @@ namespace Tests
             File.WriteAllText(LogPath, "100000");
             Download();
             Assert.Equal("bytes=100000-", server.LastRange);
+
+            // a server that ignores the range sends the whole file again, which replaces the part
+            File.WriteAllBytes(savePath, server.Content.Take(100000).ToArray());
+            File.WriteAllText(LogPath, "100000");
+            server.IgnoreRange = true;
+            Download();
         }
 
         [Fact]

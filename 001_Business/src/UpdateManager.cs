@@ -84,7 +84,8 @@ namespace Business
         /// <param name="downloadUrl">下载链接</param>
         /// <param name="savePath">保存路径</param>
         /// <param name="callback">下载回调</param>
-        public async static void DeownloadFileAsync(string downloadUrl, string savePath, DownloadCallback callback)
+        /// <returns>下载任务</returns>
+        public async static Task DeownloadFileAsync(string downloadUrl, string savePath, DownloadCallback callback)
         {
             long rangeBegin = 0;
             string logPath = GetLogPath(savePath);
@@ -108,6 +109,13 @@ namespace Business
                     msg.Headers.Range = new RangeHeaderValue(rangeBegin, null);
 
                     HttpResponseMessage response = await http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead);
+                    response.EnsureSuccessStatusCode();
+                    if (response.StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        rangeBegin = 0;
+                        File.Delete(savePath);
+                    }
+
                     long? length = response.Content.Headers.ContentLength;
                     if (response.Content.Headers.ContentRange != null)
                     {
@@ -130,10 +138,10 @@ namespace Business
                             rangeBegin += readSize;
 
                             File.WriteAllText(logPath, rangeBegin.ToString());
-                            callback.DonaloadProcess(rangeBegin, length.Value);
+                            callback.DonaloadProcess(rangeBegin, length ?? -1);
                         }
 
-                        if (rangeBegin == length)
+                        if (rangeBegin == length || length == null)
                         {
                             if (File.Exists(logPath))
                             {
