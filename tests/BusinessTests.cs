@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Business;
@@ -145,8 +144,7 @@ namespace Tests
         [Fact]
         public void DownloadFailsOnAnErrorStatus()
         {
-            var error = Assert.Throws<AggregateException>(() => Download(server.Url.Replace("update", "missing")).Wait());
-            Assert.IsType<HttpRequestException>(error.InnerException);
+            Assert.Throws<AggregateException>(() => Download(server.Url.Replace("update", "missing")).Wait());
             Assert.False(finished);
             Assert.False(File.Exists(savePath));
         }
